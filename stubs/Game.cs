@@ -60,10 +60,8 @@ public class ZPackage
 
     public int ReadInt() => reader.ReadInt32();
     public long ReadLong() => reader.ReadInt64();
-    public bool ReadBool() => reader.ReadBoolean();
     public string ReadString() => reader.ReadString();
     public Vector3 ReadVector3() => new Vector3(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
-    public Quaternion ReadQuaternion() => new Quaternion(reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle());
     public ZPackage ReadPackage() => new ZPackage(reader.ReadBytes(reader.ReadInt32()));
 }
 
