@@ -167,9 +167,10 @@ namespace BepInEx.Configuration
         public override Type SettingType => typeof(T);
         public override object BoxedValue => value;
 
+        // Read from the file: the value changes and nothing is written.
         internal override void SetSerialized(string text)
         {
-            Value = typeof(T) == typeof(string) ? (T)(object)text
+            value = typeof(T) == typeof(string) ? (T)(object)text
                 : typeof(T).IsEnum ? (T)Enum.Parse(typeof(T), text, true)
                 : (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture);
         }

@@ -46,9 +46,8 @@ public class Server
         new ZoneSystem();
         new ZRoutedRpc().m_send = Receive;
         var player = new GameObject("Player");
-        player.AddComponent<Player>().m_tombstone = new GameObject("Player_tombstone");
+        player.AddComponent<Player>().m_tombstone = new GameObject(tombstone = "Player_tombstone");
         new ZNetScene().m_namedPrefabs[player.name] = player;
-        tombstone = player.GetComponent<Player>().m_tombstone.name;
         Wait(0.1f);                             // the world's first frame, before anyone joins
     }
 
@@ -70,8 +69,8 @@ public class Server
                 case "die": Die(Peer(words[1])); break;
                 case "open": Open(Peer(words[1]), words[2], 1); break;
                 case "close": Open(Peer(words[1]), words[2], 0); break;
-                case "say": Chat(Peer(words[1]), "Say", line, false); break;
-                case "shout": Chat(Peer(words[1]), "ChatMessage", line, true); break;
+                case "say": Chat(Peer(words[1]), string.Join(" ", words.Skip(2)), false); break;
+                case "shout": Chat(Peer(words[1]), string.Join(" ", words.Skip(2)), true); break;
                 case "location": Location(words[1], At(words, 2)); break;
                 case "wait": Wait(float.Parse(words[1], CultureInfo.InvariantCulture)); break;
                 default: Console.WriteLine("Unknown command: " + words[0]); break;
@@ -156,10 +155,9 @@ public class Server
 
     // The speaker's client sends the chat line as a routed call to everyone: [Int][String name]
     // [String id][String text], led by the position when shouted.
-    private void Chat(ZNetPeer peer, string method, string line, bool shout)
+    private static void Chat(ZNetPeer peer, string text, bool shout)
     {
-        string text = line.Split('#')[0].Trim().Split(new[] { ' ' }, 3, StringSplitOptions.RemoveEmptyEntries).ElementAtOrDefault(2) ?? "";
-        var call = new ZRoutedRpc.RoutedRPCData { m_senderPeerID = peer.m_uid, m_methodHash = method.GetStableHashCode() };
+        var call = new ZRoutedRpc.RoutedRPCData { m_senderPeerID = peer.m_uid, m_methodHash = (shout ? "ChatMessage" : "Say").GetStableHashCode() };
         if (shout) call.m_parameters.Write(Body(peer).GetPosition());
         call.m_parameters.Write(shout ? 2 : 1);
         call.m_parameters.Write(peer.m_playerName);
