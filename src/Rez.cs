@@ -214,6 +214,7 @@ internal static partial class Rez
 
         // The boss list is rebuilt whenever the BossLocations setting text changes.
         if (bosses == null || bossesFrom != Plugin.BossLocations.Value) FindBosses();
+        if (bosses == null) return false;   // the world isn't loaded yet; the next tombstone tries again
 
         // The comparison uses squared distance on the horizontal plane only, so height is ignored
         // and no square root is taken.

@@ -23,6 +23,18 @@ public class Rules : World
     }
 
     [Fact]
+    public void The_boss_check_lets_a_rescue_through_until_the_world_is_loaded_and_then_refuses()
+    {
+        Set("BossRadius = 80");
+        Set("BossLocations = Eikthyrnir");
+        Start();
+        ZoneSystem.instance = null;
+        Assert.Contains("Alice sees (centre): Asked Bob...", Run([.. Fallen, "open Alice Bob", "wait 0.1"]));
+        new ZoneSystem();
+        Assert.Contains("Alice sees (centre): Bob can't be brought this close to a boss", Run("say Bob !no", "location Eikthyrnir 150 0 150", "close Alice Bob", "open Alice Bob", "wait 0.1"));
+    }
+
+    [Fact]
     public void With_RequireCrouch_a_standing_open_hints_once_and_each_crouching_open_is_told_why()
     {
         Set("RequireCrouch = true");
