@@ -51,7 +51,7 @@ internal static partial class Rez
     /// This holds each tombstone and rescuer pair that has already been told the hint or refusal
     /// once, so repeated opens of the same grave don't spam the same message.
     /// </summary>
-    private static readonly HashSet<(ZDOID tomb, long target)> hinted = new HashSet<(ZDOID, long)>();
+    private static readonly HashSet<(ZDOID tomb, long rescuer)> hinted = new HashSet<(ZDOID, long)>();
 
     private static int tombPrefab;                // hash of the tombstone prefab's name
     private static string tombName;               // tombstones are searched for by prefab name
