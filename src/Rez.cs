@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using BepInEx.Configuration;
-using HarmonyLib;
 using UnityEngine;
 
 namespace Hearthbound;
@@ -239,7 +238,7 @@ internal static partial class Rez
             if (loc.m_location != null && names.Contains(loc.m_location.m_prefabName)) bosses.Add(loc.m_position);
     }
 
-    internal static Vector3? FirstBoss { get { if (bosses == null) FindBosses(); return bosses != null && bosses.Count > 0 ? bosses[0] : (Vector3?)null; } }
+    internal static Vector3? FirstBoss { get { if (bosses == null) FindBosses(); return bosses != null && bosses.Count > 0 ? bosses[0] : null; } }
     internal static int BossCount { get { if (bosses == null) FindBosses(); return bosses?.Count ?? 0; } }
 
     // -------------------------------------------------------------- bringing them back
